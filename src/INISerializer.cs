@@ -196,10 +196,9 @@ namespace Serializer
                         }
                     }
                 }
-                // File.Move throws if the target exists, so the original is deleted first. A
-                // failure between these two calls leaves only the temp file.
-                File.Delete(fileName);
-                File.Move(tempFile, fileName);
+                // File.Move with overwrite replaces the original in one step, so a failed move
+                // leaves the original in place.
+                File.Move(tempFile, fileName, true);
             }
             finally
             {
@@ -214,12 +213,15 @@ namespace Serializer
         private string GetIniFileString(string iniFile, string category, string key, string defaultValue)
         {
             // The native call writes into this string's memory, and the text ends at the first
-            // NUL. If the file is missing nothing is written, no NUL is present, and the whole
-            // space-filled buffer of 1024 characters is returned.
+            // NUL. If the file is missing the default is returned.
             string sResult = new string(' ', bufferLen);
             if (File.Exists(iniFile))
             {
                 GetPrivateProfileString(category, key, defaultValue, sResult, bufferLen, iniFile);
+            }
+            else
+            {
+                sResult = defaultValue;
             }
             string sResultConvert = sResult;
             // Keeps only the text before the first NUL. Values longer than bufferLen minus one,
