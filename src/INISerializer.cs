@@ -223,19 +223,16 @@ namespace Serializer
             {
                 sResult = defaultValue;
             }
-            string sResultConvert = sResult;
             // Keeps only the text before the first NUL. Values longer than bufferLen minus one,
             // 1023 characters, come back cut short.
-            return sResultConvert.Split('\0')[0];
+            return sResult.Split('\0')[0];
         }
 
         private string GetString(string section, string key, string defaultValue)
         {
             try
             {
-                string defValue = defaultValue;
-                defValue = GetIniFileString(fileName, section, key, defaultValue);
-                return defValue;
+                return GetIniFileString(fileName, section, key, defaultValue);
             }
             catch
             {
