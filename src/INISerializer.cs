@@ -45,8 +45,7 @@ namespace Serializer
         /// </summary>
         public string ReadValue(string section, string key, string defaultValue)
         {
-            string sResult = String.Empty;
-            sResult = GetString(section, key, defaultValue);
+            string sResult = GetString(section, key, defaultValue);
             if (String.IsNullOrEmpty(sResult))
             {
                 sResult = defaultValue;
@@ -56,8 +55,7 @@ namespace Serializer
 
         public UInt16 ReadValue(string section, string key, UInt32 defaultValue)
         {
-            string sResult = String.Empty;
-            sResult = GetString(section, key, defaultValue.ToString());
+            string sResult = GetString(section, key, defaultValue.ToString());
             UInt16 result;
             if (String.IsNullOrEmpty(sResult))
             {
@@ -75,8 +73,7 @@ namespace Serializer
 
         public bool ReadValue(string section, string key, bool defaultValue)
         {
-            string sResult = String.Empty;
-            sResult = GetString(section, key, defaultValue.ToString());
+            string sResult = GetString(section, key, defaultValue.ToString());
             // A whitespace-only value counts as missing.
             if (String.IsNullOrEmpty(sResult.Trim()))
             {
@@ -93,8 +90,7 @@ namespace Serializer
 
         public int ReadValue(string section, string key, int defaultValue)
         {
-            string sResult = String.Empty;
-            sResult = GetString(section, key, defaultValue.ToString());
+            string sResult = GetString(section, key, defaultValue.ToString());
             if (String.IsNullOrEmpty(sResult.Trim()))
             {
                 sResult = defaultValue.ToString();
